@@ -426,6 +426,14 @@ namespace RalreNix
             finally { Api.CloseHandle(h); }
         }
 
+        // One process as the snapshot lists it.
+        sealed class Proc
+        {
+            public int Pid;
+            public int Ppid;
+            public string Name;
+        }
+
         sealed class CloseCtx
         {
             public HashSet<int> pids;

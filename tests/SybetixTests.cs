@@ -101,7 +101,7 @@ namespace RalreNix.Tests
 
         public SybetixTests(Wine wine) { this.wine = wine; }
 
-        // Waits until find lists every name, or fails after 30 s.
+        // Waits until find lists every name, or fails after 60 tries.
         Dictionary<string, JsonElement> WaitFor(string text, params string[] names)
         {
             for (int i = 0; i < 60; i++)
@@ -111,7 +111,7 @@ namespace RalreNix.Tests
                 if (names.All(found.ContainsKey)) return found;
                 Thread.Sleep(500);
             }
-            throw new TimeoutException(string.Join(",", names) + " not found by " + text + ": " + wine.Run("find", text).output);
+            throw new TimeoutException(string.Join(",", names) + " not found by " + text);
         }
 
         // Starts cmd running ping, and gives the pids of cmd and ping.
